@@ -370,7 +370,7 @@ namespace Yamaha_Dme7_V._1._0._0
             // parameterSetId is stripped first so its digits are not merged into the preset
             // number; e.g. "OK sscurrent_ex 3 12" with id 3 gives 12. A reply with no digits left
             // makes ushort.Parse throw.
-            data = data.Replace("OK sscurrent_ex " + parameterSetId, "");
+            data = data.Replace("sscurrent_ex " + parameterSetId, "");
             data = Regex.Replace(data, "[^0-9]", "");
 
             ushort preset = ushort.Parse(data);
