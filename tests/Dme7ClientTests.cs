@@ -236,9 +236,10 @@ namespace Dme7ClientTests
 
                 Assert.True(await host.WaitFor(() => host.Sent.Length == 2, 8500));
                 Stopwatch watch = Stopwatch.StartNew();
-                Assert.True(await host.WaitFor(() => host.Lines.Contains("disconnected"), 3000));
+                // The timer thread raises OnDisconnect before it sends runmode: wait for that line.
+                Assert.True(await host.WaitFor(() => host.Sent.Length == 3, 3000));
                 Assert.InRange(watch.ElapsedMilliseconds, 1500, 3000);
-                host.AssertSaw(clearedInfo);
+                host.AssertSaw(clearedInfo.Append("disconnected").ToArray());
                 Assert.Equal("tx: devstatus runmode\n", host.Sent.Last());
             }
         }
