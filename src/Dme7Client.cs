@@ -50,7 +50,7 @@ namespace Yamaha_Dme7_V._1._0._0
         public infoHandlerSerialNumber OnSerialNmbr { get; set; }
 
         public delegate void infoHandlerDeviceId(SimplSharpString sendString);
-        public infoHandlerProtocolVersion OnDeviceId { get; set; }
+        public infoHandlerDeviceId OnDeviceId { get; set; }
 
         /// <summary>
         /// Milliseconds. KEEPALIVE_TIMER (8000) is below the 10000 keepalive period sent with
